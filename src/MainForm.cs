@@ -1057,6 +1057,51 @@ namespace SinConverter
 			return card;
 		}
 
+		/// <summary>
+		/// カード一覧のロード
+		/// </summary>
+		/// <param name="zs">z_stream</param>
+		/// <param name="br">BinaryReader</param>
+		/// <param name="mediapath">メディアフォルダ</param>
+		/// <param name="ccm">出力項目数</param>
+		/// <returns>カード一覧</returns>
+		private unsafe List<Card> LoadCards(ref z_stream zs, BinaryReader br, string mediapath, ExportCounts ccm)
+		{
+			var cards = new List<Card>();
+			long end = br.ReadUInt32() + br.BaseStream.Position;
+			while (br.BaseStream.Position < end && !this.we.Cancel && !this.worker.CancellationPending)
+			{
+				uint zsize = br.ReadUInt32();
+				uint csize = br.ReadUInt32();
+				byte[] cbuf = br.ReadBytes((int)zsize);
+				byte[] buf = new byte[csize];
+
+				zlib.inflateReset(ref zs);
+				zs.avail_in = zsize;
+				zs.avail_out = csize;
+				fixed (byte* pointer_in = cbuf, pointer_out = buf)
+				{
+					zs.next_in = pointer_in;
+					zs.next_out = pointer_out;
+
+					zlib.inflate(ref zs, zlib.Z_NO_FLUSH);
+					Card card = this.GetCard(pointer_out);
+
+					var c1 = this.ConvDate(ref card.Date_First_i);
+					var c2 = this.ConvDate(ref card.Date_Last_i);
+					if (!c1 || !c2)
+					{
+						ccm.ConvertType = this.cvtype;
+					}
+
+					this.CheckCardMedia(card, ccm);
+					cards.Add(card);
+				}
+			}
+
+			return cards;
+		}
+
 		delegate void SetIntHandler(int n);
 
 		private void SetProgressMax(int m)

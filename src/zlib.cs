@@ -1,7 +1,31 @@
+using System;
 using System.Runtime.InteropServices;
 
 namespace SinConverter
 {
+    /// <summary>
+    /// zlib's z_stream. uLong is pointer-sized on 64-bit Linux and 32-bit on 32-bit Windows,
+    /// so UIntPtr keeps the size that inflateInit_ checks.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public unsafe struct z_stream
+    {
+        public byte* next_in;
+        public uint avail_in;
+        public UIntPtr total_in;
+        public byte* next_out;
+        public uint avail_out;
+        public UIntPtr total_out;
+        public IntPtr msg;
+        public IntPtr state;
+        public IntPtr zalloc;
+        public IntPtr zfree;
+        public IntPtr opaque;
+        public int data_type;
+        public UIntPtr adler;
+        public UIntPtr reserved;
+    }
+
     /// <summary>
     /// Cdecl matches zlib's default export convention; a mismatch corrupts the stack.
     /// </summary>

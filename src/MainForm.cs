@@ -311,7 +311,7 @@ namespace SinConverter
 			{
 				FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read);
 				Image img = Image.FromStream(fs);
-				iconicon["width"] = img.Height;
+				iconicon["width"] = img.Width;
 				iconicon["height"] = img.Height;
 				fs.Close();
 
@@ -579,7 +579,7 @@ namespace SinConverter
 						subpath = "ex1";
 					}
 
-					filelist.Add(subpath + "/" + this.exname + buff.Substring(4).Replace('\\', '/'));
+					filelist.Add(subpath + "/" + this.exname + buff.Substring(2).Replace('\\', '/'));
 				}
 			}
 
@@ -962,7 +962,7 @@ namespace SinConverter
 					return path; // ありえないので、そのまま返す
 				}
 
-				selfstr = selfstr.Trim(System.IO.Path.DirectorySeparatorChar);
+				selfstr = selfstr.TrimEnd(System.IO.Path.DirectorySeparatorChar);
 				path = selfstr + path.Substring(4);
 			}
 			
@@ -1069,8 +1069,14 @@ namespace SinConverter
 		{
 			var cards = new List<Card>();
 			long end = br.ReadUInt32() + br.BaseStream.Position;
-			while (br.BaseStream.Position < end && !this.we.Cancel && !this.worker.CancellationPending)
+			while (br.BaseStream.Position < end)
 			{
+				if (this.worker.CancellationPending)
+				{
+					this.we.Cancel = true;
+					return null;
+				}
+
 				uint zsize = br.ReadUInt32();
 				uint csize = br.ReadUInt32();
 				byte[] cbuf = br.ReadBytes((int)zsize);

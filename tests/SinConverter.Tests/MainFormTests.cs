@@ -3,9 +3,12 @@ namespace SinConverter.Tests
 	using System;
 	using System.Collections.Generic;
 	using System.ComponentModel;
+	using System.Drawing;
+	using System.Drawing.Imaging;
 	using System.IO;
 	using System.Linq;
 	using System.Reflection;
+	using System.Text;
 	using System.Threading;
 	using System.Web.Script.Serialization;
 	using System.Windows.Forms;
@@ -41,7 +44,7 @@ namespace SinConverter.Tests
 			for (int i = 0; i < 200 && shown == null; i++)
 			{
 				Thread.Sleep(50);
-				shown = Application.OpenForms.OfType<MainForm>().FirstOrDefault();
+				shown = Application.OpenForms.OfType<MainForm>().FirstOrDefault(f => f != this.form);
 			}
 
 			Assert.NotNull(shown);
@@ -93,6 +96,144 @@ namespace SinConverter.Tests
 			Assert.Equal(32, items[0]["height"]);
 		}
 
+		[Theory]
+		[InlineData("SinGO")]
+		[InlineData("SinEX")]
+		[InlineData("MtrlX")]
+		public void OlderFiles_ConvertTheirCards(string kind)
+		{
+			var a = new TestCard { Genre = "一", Title = "A", Body = "x\r\ny", Links = new[] { "", "", "", "", "http://a" } };
+			var b = new TestCard { Genre = "二", Title = "B", Mark = 7, Date2 = TestCard.Date(2000, 2, 29) };
+			var c = new TestCard { Genre = "三", Title = "C" };
+			this.Convert(CardFile.Old(kind, 0, "", new[] { a, b }, new[] { c }));
+
+			var written = this.Cards("NAME1.txt");
+			Assert.Equal(new[] { "一", "二", "三" }, written.Select(d => d["genre"]));
+			Assert.Equal(new[] { "A", "B", "C" }, written.Select(d => d["title"]));
+			Assert.Equal("x\ny", written[0]["body"]);
+			Assert.Equal(new[] { "http://a", "", "" }, written.Select(d => d["link1"]));
+			Assert.Equal(new object[] { 3, 7, 3 }, written.Select(d => d["mark"]));
+			Assert.Equal(new[] { "2021/12/31", "2000/02/29", "2021/12/31" }, written.Select(d => d["date2"]));
+			var items = this.Cards("NAME.sintpl");
+			Assert.Equal(new[] { "マーク", "作成日", "更新日", "ジャンル", "題名", "本文", "リンク" }, items.Select(d => d["name"]));
+		}
+
+		[Fact]
+		public void SplitUnit_OneFilePerUnitAndProgressFollows()
+		{
+			Field<NumericUpDown>(this.form, "numericUpDown1").Value = 110;
+			this.Convert(CardFile.Version9("", 0, Enumerable.Range(0, 150).Select(i => new TestCard { Title = "c" + i })));
+
+			Assert.Equal(110, this.Cards("NAME1.txt").Count);
+			var rest = this.Cards("NAME2.txt");
+			Assert.Equal(40, rest.Count);
+			Assert.Equal("c110", rest[0]["title"]);
+			Assert.False(File.Exists(this.Out("NAME3.txt")));
+
+			var pgb = Field<ProgressBar>(this.form, "pgb");
+			Assert.Equal(110, pgb.Maximum);
+			Assert.Equal(40, pgb.Value);
+			this.Call("worker_RunWorkerCompleted", null, new RunWorkerCompletedEventArgs(null, null, false));
+			Assert.Equal(0, pgb.Value);
+		}
+
+		[Theory]
+		[InlineData(0, "date", "2020/01/02", null)]
+		[InlineData(1, "text", "2020/01/02", "2020/13/40")]
+		[InlineData(2, "number", 20200102, 20201340)]
+		public void InvalidDates_BecomeTheChosenType(int cvtype, string type, object valid, object invalid)
+		{
+			var bad = new TestCard { Date1 = TestCard.Date(2020, 13, 40) };
+			this.Convert(CardFile.Version9("", 0, new[] { new TestCard(), bad }), cvtype);
+
+			var items = this.Cards("NAME.sintpl");
+			Assert.Equal(new[] { type, type }, new[] { items[1]["type"], items[2]["type"] });
+			var written = this.Cards("NAME1.txt");
+			Assert.Equal(new[] { valid, invalid ?? DateTime.Now.ToString("yyyy'/'MM'/'dd") }, written.Select(d => d["date1"]));
+		}
+
+		[Fact]
+		public void MediaLinks_GoToLinkMailAndFileColumns()
+		{
+			var a = new TestCard { Links = new[] { "http://example.com", "mailto:a@example.com", @"(mf)\pics\cat.jpg", @"(mf)\s\a.mp3", @"(mf)\v\b.mp4" } };
+			var b = new TestCard { Links = new[] { @"(cf)\doc.txt", @"C:\a\x.txt", @"D:\docs\x.txt", @"(mf)\x.doc", "" } };
+			this.Convert(CardFile.Version9("", 0, new[] { a, b }), ex1: @"c:\", ex2: @"d:\");
+
+			var written = this.Cards("NAME1.txt");
+			Assert.Equal(new[] { "http://example.com", "" }, written.Select(d => d["link1"]));
+			Assert.Equal(new[] { "mailto:a@example.com", "" }, written.Select(d => d["mail1"]));
+			Assert.Equal(new[] { "pic/NAME/pics/cat.jpg", "aud/NAME/s/a.mp3", "vid/NAME/v/b.mp4", "" }, Enumerable.Range(1, 4).Select(i => written[0]["file" + i]));
+			Assert.Equal(new[] { "loc/NAME/doc.txt", "ex1/NAME/a/x.txt", "ex2/NAME/docs/x.txt", "loc/NAME/x.doc" }, Enumerable.Range(1, 4).Select(i => written[1]["file" + i]));
+			var items = this.Cards("NAME.sintpl");
+			Assert.Equal(new[] { "file", "file", "file", "file", "text", "text" }, items.Skip(6).Select(d => d["type"]));
+			Assert.Equal(new[] { "メール", "リンク" }, items.Skip(10).Select(d => d["name"]));
+		}
+
+		[Fact]
+		public void MarkIcon_IsTheFilesImageAsDataUrl()
+		{
+			string mark = Path.Combine(this.dir, "mark.png");
+			using (var bmp = new Bitmap(48, 24))
+			{
+				bmp.Save(mark, ImageFormat.Png);
+			}
+
+			this.Convert(CardFile.Version9(@"(cf)\mark.png", 0, new[] { new TestCard() }));
+
+			var icon = this.Cards("NAME.sintpl")[0];
+			Assert.Equal("data:image/png;base64," + System.Convert.ToBase64String(File.ReadAllBytes(mark)), icon["image"]);
+			Assert.Equal(48, icon["width"]);
+			Assert.Equal(24, icon["height"]);
+		}
+
+		[Theory]
+		[InlineData("text", "指定したファイルはショートアイデアノート形式のファイルではありません。")]
+		[InlineData("v9", "このファイルは暗号化されています。パスワード保護を解除したファイルを用意してください。")]
+		[InlineData("old", "このファイルは暗号化されています。パスワード保護を解除したファイルを用意してください。")]
+		public void Refusals_LeaveTheReasonAndNoOutput(string kind, string reason)
+		{
+			var cards = new[] { new TestCard() };
+			this.Convert(kind == "text" ? Encoding.ASCII.GetBytes("Hello, world")
+				: kind == "v9" ? CardFile.Version9("", 1, cards) : CardFile.Old("MtrlX", 1, "", cards));
+
+			Assert.Equal(reason, Field<Label>(this.form, "lblLog").Text);
+			Assert.Empty(Directory.GetFiles(Path.Combine(this.dir, "out")));
+		}
+
+		[Fact]
+		public void DroppingAFile_PutsItsPathInTheSourceBox()
+		{
+			var box = Field<TextBox>(this.form, "txtOrignFile");
+			var data = new DataObject(DataFormats.FileDrop, new[] { "/tmp/a.mtrx" });
+			var enter = new DragEventArgs(data, 0, 0, 0, DragDropEffects.Copy, DragDropEffects.None);
+			this.Call("OnDragEnter", box, enter);
+			Assert.Equal(DragDropEffects.Copy, enter.Effect);
+
+			this.Call("OnDragDrop", box, new DragEventArgs(data, 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy));
+			Assert.Equal("/tmp/a.mtrx", box.Text);
+		}
+
+		[Fact]
+		public void Cancel_StopsTheRunAndTheButtonComesBack()
+		{
+			this.Prepare(CardFile.Version9("", 0, Enumerable.Range(0, 20000).Select(i => new TestCard())), 0, @"c:\", @"d:\");
+			var btn = Field<Button>(this.form, "btnRun");
+			btn.Text = "中止";
+			Field<BackgroundWorker>(this.form, "worker").RunWorkerAsync();
+			this.Call("btnRun_Click", btn, EventArgs.Empty);
+			Assert.False(btn.Enabled);
+
+			for (int i = 0; i < 200 && btn.Text != "実行"; i++)
+			{
+				Application.DoEvents();
+				Thread.Sleep(50);
+			}
+
+			Assert.Equal("実行", btn.Text);
+			Assert.True(btn.Enabled);
+			Assert.False(File.Exists(this.Out("NAME1.txt")));
+		}
+
 		private static T Field<T>(object o, string name)
 		{
 			return (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
@@ -105,7 +246,7 @@ namespace SinConverter.Tests
 
 		private void Call(string name, params object[] args)
 		{
-			typeof(MainForm).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(this.form, args);
+			typeof(MainForm).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly).Invoke(this.form, args);
 		}
 
 		private string Out(string file)
@@ -118,6 +259,12 @@ namespace SinConverter.Tests
 		/// </summary>
 		private void Convert(byte[] data, int cvtype = 0, string ex1 = @"c:\", string ex2 = @"d:\")
 		{
+			this.Prepare(data, cvtype, ex1, ex2);
+			this.Call("worker_DoWork", Field<BackgroundWorker>(this.form, "worker"), new DoWorkEventArgs(null));
+		}
+
+		private void Prepare(byte[] data, int cvtype, string ex1, string ex2)
+		{
 			string src = Path.Combine(this.dir, "NAME.mtrx");
 			File.WriteAllBytes(src, data);
 			this.Set("mtrxfile", src);
@@ -127,7 +274,6 @@ namespace SinConverter.Tests
 			this.Set("ex2", ex2);
 			this.Set("cvtype", cvtype);
 			this.Set("expfolder", Path.Combine(this.dir, "out") + @"\");
-			this.Call("worker_DoWork", Field<BackgroundWorker>(this.form, "worker"), new DoWorkEventArgs(null));
 		}
 
 		private List<Dictionary<string, object>> Cards(string file)

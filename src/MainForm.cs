@@ -309,11 +309,12 @@ namespace SinConverter
 			string path = this.ConvertRelativePath(cc.szMarkFile, cc.szMediaFolder);
 			try
 			{
-				FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read);
-				Image img = Image.FromStream(fs);
-				iconicon["width"] = img.Width;
-				iconicon["height"] = img.Height;
-				fs.Close();
+				using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read))
+				using (Image img = Image.FromStream(fs))
+				{
+					iconicon["width"] = img.Width;
+					iconicon["height"] = img.Height;
+				}
 
 				var imgbytes = File.ReadAllBytes(path);
 				string ext = Path.GetExtension(path).ToLower().TrimStart('.');
@@ -452,6 +453,12 @@ namespace SinConverter
 			this.SetProgressMax(splitcount);
 			foreach (Card card in cards)
 			{
+				if (this.worker.CancellationPending)
+				{
+					this.we.Cancel = true;
+					return;
+				}
+
 				var dic = new Dictionary<string, object>();
 				for (int i = 1; i <= 2; i++)
 				{
@@ -725,6 +732,12 @@ namespace SinConverter
 			uint szb = br.ReadUInt32();
 			for (; br.Read(cbuf, 0, (int)szb) == szb; szb = br.ReadUInt32())
 			{
+				if (this.worker.CancellationPending)
+				{
+					e.Cancel = true;
+					return;
+				}
+
 				uint wzsize = zbufsize * 128;
 				int err = zlib.uncompress(buf, ref wzsize, cbuf, szb);
 				if (err != zlib.Z_OK)
@@ -763,6 +776,7 @@ namespace SinConverter
 						int tmpLen;
 						int tmp = 0;
 						int order = 0;
+						writeCard.MediaLinkData = new string[6];
 						for (tmp = 0; tmp < 6; tmp++)
 						{ // 昔は６にリンクを登録できた
 							tmpLen = BitConverter.ToUInt16(buf, pos);
@@ -779,7 +793,7 @@ namespace SinConverter
 						}
 
 						tmp = order;
-						for (; tmp < 5; tmp++)
+						for (; tmp < 6; tmp++)
 						{
 							writeCard.MediaLinkData[tmp] = string.Empty;
 						}
@@ -881,48 +895,54 @@ namespace SinConverter
 			CardFileConfig fc = null;
 			var ccm = new ExportCounts();
 			
-			// メインループ開始
-			long fsize = br.BaseStream.Length;
-			string mediapath = null;
-			do
+			try
 			{
-				string buf = System.Text.Encoding.ASCII.GetString(br.ReadBytes(2));
-				if (buf == "FC")
+				// メインループ開始
+				long fsize = br.BaseStream.Length;
+				string mediapath = null;
+				do
 				{
-					// 「ファイルコンフィグ」のパース
-					fc = this.LoadFileConfig(br);
-
-					if (fc.nIsProtected != 0)
+					string buf = System.Text.Encoding.ASCII.GetString(br.ReadBytes(2));
+					if (buf == "FC")
 					{
-						throw new Exception("このファイルは暗号化されています。パスワード保護を解除したファイルを用意してください。");
-					}
+						// 「ファイルコンフィグ」のパース
+						fc = this.LoadFileConfig(br);
+
+						if (fc.nIsProtected != 0)
+						{
+							throw new Exception("このファイルは暗号化されています。パスワード保護を解除したファイルを用意してください。");
+						}
 					
-					mediapath = fc.szMediaFolder;
+						mediapath = fc.szMediaFolder;
+					}
+					else if (buf == "EC")
+					{
+						// 「エディタのコンフィグファイル」のパース
+						this.LoadEditorConfig(br);
+					}
+					else if (buf == "ST")
+					{
+						// 「開始文」のパース
+						this.LoadStartText(ref zs, br);
+					}
+					else if (buf == "MN")
+					{
+						// 「カード一覧」のパース
+						cards = this.LoadCards(ref zs, br, mediapath, ccm);
+					}
+					else
+					{
+						uint size = br.ReadUInt32();
+						br.BaseStream.Seek(size, SeekOrigin.Current);
+					}
 				}
-				else if (buf == "EC")
-				{
-					// 「エディタのコンフィグファイル」のパース
-					this.LoadEditorConfig(br);
-				}
-				else if (buf == "ST")
-				{
-					// 「開始文」のパース
-					this.LoadStartText(ref zs, br);
-				}
-				else if (buf == "MN")
-				{
-					// 「カード一覧」のパース
-					cards = this.LoadCards(ref zs, br, mediapath, ccm);
-				}
-				else
-				{
-					uint size = br.ReadUInt32();
-					br.BaseStream.Seek(size, SeekOrigin.Current);
-				}
+				while (!e.Cancel && !this.worker.CancellationPending && br.BaseStream.Position < fsize);
 			}
-			while (!e.Cancel && !this.worker.CancellationPending && br.BaseStream.Position < fsize);
-			
-			zlib.inflateEnd(ref zs);
+			finally
+			{
+				zlib.inflateEnd(ref zs);
+			}
+
 			if (fc != null && cards != null)
 			{
 				this.ExportSin11(fc, cards, ccm);

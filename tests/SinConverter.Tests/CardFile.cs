@@ -142,7 +142,7 @@ namespace SinConverter.Tests
 							Str16(b, card.Body);
 
 							// SinGOはリンクが６つ
-							foreach (var l in singo ? new[] { "" }.Concat(card.Links) : card.Links)
+							foreach (var l in singo && card.Links.Length < 6 ? new[] { "" }.Concat(card.Links) : card.Links)
 							{
 								Str16(b, l);
 							}

@@ -116,6 +116,14 @@ namespace SinConverter.Tests
 			Assert.Equal(new[] { "2021/12/31", "2000/02/29", "2021/12/31" }, written.Select(d => d["date2"]));
 			var items = this.Cards("NAME.sintpl");
 			Assert.Equal(new[] { "マーク", "作成日", "更新日", "ジャンル", "題名", "本文", "リンク" }, items.Select(d => d["name"]));
+
+			if (kind == "SinGO")
+			{
+				// SinGOのカードはリンクを６つ持てる
+				a.Links = Enumerable.Range(1, 6).Select(i => "http://" + i).ToArray();
+				this.Convert(CardFile.Old(kind, 0, "", new[] { a }));
+				Assert.Equal("http://6", this.Cards("NAME1.txt")[0]["link6"]);
+			}
 		}
 
 		[Fact]

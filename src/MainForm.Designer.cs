@@ -7,7 +7,7 @@ namespace SinConverter
 	using System.Windows.Forms;
 	
 	/// <summary>
-	/// MainFormのパーシャルクラスクラス
+	/// MainFormのパーシャルクラス
 	/// </summary>
 	public partial class MainForm
 	{

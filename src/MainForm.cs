@@ -303,17 +303,17 @@ namespace SinConverter
 			var serializer = new JavaScriptSerializer();
 			
 			var templateitems = new List<object>();
-			var iconicon = new Dictionary<string, object>();
-			iconicon["type"] = "icon";
-			iconicon["name"] = "マーク";
+			var markicon = new Dictionary<string, object>();
+			markicon["type"] = "icon";
+			markicon["name"] = "マーク";
 			string path = this.ConvertRelativePath(cc.szMarkFile, cc.szMediaFolder);
 			try
 			{
 				using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read))
 				using (Image img = Image.FromStream(fs))
 				{
-					iconicon["width"] = img.Width;
-					iconicon["height"] = img.Height;
+					markicon["width"] = img.Width;
+					markicon["height"] = img.Height;
 				}
 
 				var imgbytes = File.ReadAllBytes(path);
@@ -328,7 +328,7 @@ namespace SinConverter
 				}
 
 				string header = string.Format("data:image/{0};base64,", ext);
-				iconicon["image"] = header + Convert.ToBase64String(imgbytes);
+				markicon["image"] = header + Convert.ToBase64String(imgbytes);
 			}
 			catch
 			{
@@ -339,12 +339,12 @@ namespace SinConverter
 				defstrm.Read(defbytes, 0, (int)defstrm.Length);
 				defstrm.Close();
 				
-				iconicon["width"] = 32;
-				iconicon["height"] = 32;
-				iconicon["image"] = "data:image/png;base64," + Convert.ToBase64String(defbytes);
+				markicon["width"] = 32;
+				markicon["height"] = 32;
+				markicon["image"] = "data:image/png;base64," + Convert.ToBase64String(defbytes);
 			}
 
-			templateitems.Add(iconicon);
+			templateitems.Add(markicon);
 			
 			var datetext1 = new Dictionary<string, object>();
 

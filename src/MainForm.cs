@@ -170,8 +170,7 @@ namespace SinConverter
 			}
 
 			// 選択したファイルのフルパスを取得する
-			var mtrxfilepath = fd.FileName;
-			this.txtOrignFile.Text = mtrxfilepath;
+			this.txtOrignFile.Text = fd.FileName;
 		}
 
 		/// <summary>
@@ -612,10 +611,9 @@ namespace SinConverter
 				throw new Exception("このファイルは暗号化されています。パスワード保護を解除したファイルを用意してください。");
 			}
 
-			ushort waystring;
 			if (filever == 7)
 			{
-				waystring = br.ReadUInt16();
+				br.ReadUInt16();
 				this.LoadEditorConfig(br);
 			}
 
@@ -813,14 +811,11 @@ namespace SinConverter
 					writeCard.ImageNo = buf[pos];
 					pos += 1;
 
-					uint dmy_u32;
-					dmy_u32 = BitConverter.ToUInt32(buf, pos);
+					writeCard.Date_First_i = BitConverter.ToUInt32(buf, pos);
 					pos += 4;
-					writeCard.Date_First_i = dmy_u32;
 
-					dmy_u32 = BitConverter.ToUInt32(buf, pos);
+					writeCard.Date_Last_i = BitConverter.ToUInt32(buf, pos);
 					pos += 4;
-					writeCard.Date_Last_i = dmy_u32;
 
 					var c1 = this.ConvDate(ref writeCard.Date_First_i);
 					var c2 = this.ConvDate(ref writeCard.Date_Last_i);
@@ -1161,13 +1156,11 @@ namespace SinConverter
 		/// <returns>開始文のロード</returns>
 		private unsafe string LoadStartText(ref z_stream zs, BinaryReader br)
 		{
-			Stream mf = br.BaseStream;
 			uint ssize = br.ReadUInt32();
 			ushort wzsize = br.ReadUInt16();
 			ssize -= 2;
 			byte[] cbuf = br.ReadBytes((int)ssize);
-			uint outbyte = (uint)(wzsize * 2);
-			byte[] buf = new byte[outbyte];
+			byte[] buf = new byte[wzsize * 2];
 
 			zlib.inflateReset(ref zs);
 			zs.avail_in = (uint)cbuf.Length;
